@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Jalbevio.Iris.Client.Core;
-using Jalbevio.Iris.Client.Logging;
 
 namespace Jalbevio.Iris.ClientWrapper
 {
@@ -628,12 +627,7 @@ namespace Jalbevio.Iris.ClientWrapper
                 _log.Debug("LookupNameForRegistrationId: IN");
             }
 
-            string name=null;
-
-            if (DateTime.Now.Year > 2000)
-            {
-                throw new NotImplementedException("Not Implemented");
-            }
+            string name = this.iris.GetNameForClientId(id);
 
             if (_log.IsDebugEnabled)
             {
@@ -1469,7 +1463,7 @@ namespace Jalbevio.Iris.ClientWrapper
             }
 
             /* Unblock any threads waiting on 'AddRegistration' and 'RemoveRegistration' */
-            if (error.Type == IrisErrorType.FAILED_REGISTRATION)
+            if (error.Type == IrisErrorType.RegistrationError)
             {
                 lock (this.registrationSyncLock)
                 {

@@ -12,16 +12,16 @@ namespace Jalbevio.Iris.ClientWrapper
         public IIrisClientImplListener Listener { get; set; }
 
         /// <summary>
-        /// Without a group type this defaults to PROCESS_GROUP; without credentials it passes empty
+        /// Without a group type this defaults to GroupType.Single; without credentials it passes empty
         /// strings for username and password.
         /// </summary>
         public IrisClientImpl(String name, String clientType, IIrisClientImplListener listener)
-            : this(name, clientType, listener, GroupType.PROCESS_GROUP, "", "")
+            : this(name, clientType, listener, GroupType.Single, "", "")
         {
         }
 
         public IrisClientImpl(String name, String clientType, IIrisClientImplListener listener, string username, string password)
-            : this(name, clientType, listener, GroupType.PROCESS_GROUP, username, password)
+            : this(name, clientType, listener, GroupType.Single, username, password)
         {
         }
 

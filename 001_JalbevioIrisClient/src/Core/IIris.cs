@@ -85,6 +85,13 @@ namespace Jalbevio.Iris.Client.Core
 		int? GetClientIdForName(string name);
 
 		/// <summary>
+		/// Gets the name for a clientId if the name has already been resolved
+		/// </summary>
+		/// <param name="clientId"></param>
+		/// <returns></returns>
+		string GetNameForClientId(int clientId);
+
+		/// <summary>
 		/// Sends a message to a Client's distribution server
 		/// </summary>
 		void Send(Message m);

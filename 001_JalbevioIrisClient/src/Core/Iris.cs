@@ -329,6 +329,14 @@ namespace Jalbevio.Iris.Client.Core
 			return result;
 		}
 
+		public string GetNameForClientId (int clientId)
+		{
+			if (_log.IsDebugEnabled) _log.Debug ("GetNameForClientId:  IN - clientId=" + clientId);
+			string result = _nameCache.Get (clientId);
+			if (_log.IsDebugEnabled) _log.Debug ("GetNameForClientId:  OUT - result=" + result);
+			return result;
+		}
+
 		public ConnectionState State	{
 			get {
 				return _serverConnection.State;

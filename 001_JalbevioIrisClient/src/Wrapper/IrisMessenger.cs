@@ -6,6 +6,7 @@ using Common.Logging;
 using Jalbevio.Iris.Client.Core;
 using Jalbevio.Iris.Client.Core.Impl;
 using Jalbevio.Iris.Client.Util;
+using Jalbevio.Iris.ClientWrapper;
 
 namespace Jalbevio.Iris.Client.Wrapper
 {
@@ -276,7 +277,7 @@ namespace Jalbevio.Iris.Client.Wrapper
         /// </param> 
         public void AddRegistration(string name)
         {
-            AddRegistration(name, GroupType.None, false);
+            AddRegistration(name, GroupType.Single, false);
         }
                 
         /// <summary>
@@ -291,7 +292,7 @@ namespace Jalbevio.Iris.Client.Wrapper
         /// </param>
         public void AddRegistration(string name, bool isDefault)
         {
-            AddRegistration(name, GroupType.None, isDefault);
+            AddRegistration(name, GroupType.Single, isDefault);
         }   
 
         /// <summary>
@@ -634,6 +635,20 @@ namespace Jalbevio.Iris.Client.Wrapper
             int? retVal = _iris.GetClientIdForName(name);
             
             if (_log.IsDebugEnabled) { _log.Debug("LookupRegistrationIdForName: OUT"); }
+            return retVal;
+        }
+
+        /// <summary>
+        /// Returns the name already resolved for the given id, or null when it is not known.
+        /// </summary>
+        public string LookupNameForRegistrationId(int id)
+        {
+            if (_log.IsDebugEnabled) { _log.Debug("LookupNameForRegistrationId: IN"); }
+
+            if (!IsFullyConnected) throw new InvalidOperationException("Not Connected");
+            string retVal = _iris.GetNameForClientId(id);
+
+            if (_log.IsDebugEnabled) { _log.Debug("LookupNameForRegistrationId: OUT"); }
             return retVal;
         }
         
@@ -1085,7 +1100,7 @@ namespace Jalbevio.Iris.Client.Wrapper
             // Registration errors are delivered straight to the thread waiting in Add or
             // RemoveRegistration and set Success to false. When no such thread is waiting, the
             // error is not raised as an event. All other errors are queued to the worker thread.
-            if (err.Type == ErrorType.Registration)
+            if (err.Type == IrisErrorType.RegistrationError)
             {
                 lock (_registrationSyncLock)
                 {

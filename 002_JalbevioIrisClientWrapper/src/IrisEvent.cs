@@ -7,8 +7,8 @@ namespace Jalbevio.Iris.ClientWrapper
     using Newtonsoft.Json.Linq;
 
     /// <summary>
-    /// An event message; its client type is taken from the "clientTypeString" key when parsed, but
-    /// the setter writes "clientType".
+    /// An event message; its client type is taken from the "clientTypeString" key when parsed, the
+    /// key the setter writes.
     /// </summary>
     public class IrisEvent : IrisMessageBase
     {
@@ -18,7 +18,7 @@ namespace Jalbevio.Iris.ClientWrapper
         public IrisEvent(string clientType, string messageType, string messageId, JObject message)
             : base(messageType, messageId, message)
         {
-            // Assigns only the field; the body is not given a "clientType" key here.
+            // Assigns only the field; the body is not given a "clientTypeString" key here.
             this.clientType = clientType;
         }
 
@@ -31,7 +31,7 @@ namespace Jalbevio.Iris.ClientWrapper
             set
             {
                 clientType = value;
-                message["clientType"] = value;
+                message["clientTypeString"] = value;
             }
         }
 

@@ -74,9 +74,9 @@ namespace Jalbevio.Iris.Client.Core
 		{
 			if (_log.IsDebugEnabled) _log.Debug ("Dispose:  IN");
 
-			// Clients are deregistered and the link closed before the timers are stopped. This
-			// allows up to 5000 ms for deregistration replies.
-			Disconnect (5000);
+			// Clients are deregistered and the link closed before the timers are stopped, and the
+			// drop is marked as asked for. This allows up to 5000 ms for deregistration replies.
+			Disconnect ();
 			StopInactivityTimer ();
 			StopNameResolutionTimer ();
 			
@@ -684,7 +684,7 @@ namespace Jalbevio.Iris.Client.Core
 			}
 
 			// Any earlier timer is disposed first, so only one inactivity timer is ever live.
-			_inactivityTimer = new System.Timers.Timer (60000);
+			_inactivityTimer = new System.Timers.Timer (_heartBeatPeriod);
 			_inactivityTimer.AutoReset = true;
 			_inactivityTimer.Elapsed += InactivityTimerEvent;
 			_inactivityTimer.Enabled = true;
@@ -713,8 +713,8 @@ namespace Jalbevio.Iris.Client.Core
 			if (_inactivityTimer != null)
 			{
 				// Setting Interval on an enabled System.Timers.Timer restarts its countdown, so
-				// this pushes the next heartbeat a full 60 s away.
-				_inactivityTimer.Interval = 60000;
+				// this pushes the next heartbeat a full HeartBeatPeriod away.
+				_inactivityTimer.Interval = _heartBeatPeriod;
 			}
 			
 			if (_log.IsDebugEnabled) _log.Debug ("ResetInactivityTimer:  OUT");
@@ -728,8 +728,8 @@ namespace Jalbevio.Iris.Client.Core
 			if (State == ConnectionState.Connected)
 			{
 				// Up to two heartbeats go out unanswered. If the timer fires a third time with no
-				// traffic in between, the link is dropped. With the 60000 ms interval that is
-				// about 180 s of silence.
+				// traffic in between, the link is dropped. With the default 60000 ms HeartBeatPeriod
+				// that is about 180 s of silence.
 				if (_heartBeatCount < 2)
 				{
 					Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, new HeartBeatMessage ().asBytes ()));

@@ -338,6 +338,15 @@ namespace Jalbevio.Iris.Client.Core {
         /// <param name="body">Application event data.</param>
         public void Publish(byte[] body) {
             if (_log.IsDebugEnabled) { _log.Debug("Publish:  IN"); }
+
+            if (_iris == null || _iris.State != ConnectionState.Connected) {
+                throw new Exception("Not connected.");
+            }
+
+            // Destination 0 with FLG_EVENT lets the router relay the body to every subscriber of
+            // this client's type.
+            Send(new Message(0, _id, Type, 0, Message.FLG_EVENT, Message.ERR_NONE, body));
+
             if (_log.IsDebugEnabled) { _log.Debug("Publish:  OUT"); }
         }
 

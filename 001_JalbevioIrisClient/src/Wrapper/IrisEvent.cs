@@ -22,8 +22,8 @@ namespace Jalbevio.Iris.Client.Wrapper
 	public class IrisEvent : IrisMessageBase
 	{
 		/// <summary>
-		/// Kept outside the JSON until ClientType is set. The setter writes key "clientType", but
-		/// Parse reads "clientTypeString".
+		/// Kept outside the JSON until ClientType is set. The setter writes key "clientTypeString",
+		/// the key Parse reads.
 		/// </summary>
 		private string clientType;
 
@@ -52,7 +52,7 @@ namespace Jalbevio.Iris.Client.Wrapper
 			set
 			{
 				this.clientType = value;
-				_message["clientType"] = value;
+				_message["clientTypeString"] = value;
 			}
 		}
 

@@ -48,5 +48,84 @@ namespace Jalbevio.Iris.Client.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MessagesAndResponses_AreRoutedByTypeToTheSubscribedHandlers()
+        {
+            using (Router router = new Router())
+            using (Messenger serverSide = new Messenger(router, IrisClientType.GameServer, "svc"))
+            using (Messenger client = new Messenger(router, IrisClientType.Jukebox, "cli"))
+            {
+                SimpleRoutingIrisService service = new SimpleRoutingIrisService { IrisMessenger = serverSide.M };
+                ConcurrentQueue<IrisResponseMessage> lookups = new ConcurrentQueue<IrisResponseMessage>();
+                ConcurrentQueue<IrisMessage> others = new ConcurrentQueue<IrisMessage>();
+                service.SubscribeToMessage("Order.Create", m =>
+                {
+                    IrisResponseMessage r = m.GenerateResponse();
+                    r.Put("order", 17);
+                    service.SendMessage(r);
+                });
+                service.SubscribeToMessage("Order.Other", m => others.Enqueue(m));
+                service.SubscribeToResponse("Order.Lookup", r => lookups.Enqueue(r));
+                client.M.Message += (s, e) => client.M.SendMessage(e.Message.GenerateResponse());
+
+                IrisResponseMessage created = client.M.SendMessageAndWait("svc", new IrisMessage("Order.Create"), 10000);
+                Assert.Equal(17, created.GetInt("order"));
+                service.SendMessage("cli", new IrisMessage("Order.Lookup"));
+                Wait.Until(() => lookups.Count == 1);
+                Assert.Equal("Order.Lookup.re", lookups.Single().MessageType);
+                Assert.Empty(others);
+                service.Dispose();
+                Assert.Equal(IrisConnectionStatus.Closed, serverSide.M.ConnectionStatus);
+            }
+        }
+
+        [Fact]
+        public void UnsubscribeForms_StatusChanged_AndSendingWithoutAConnectedMessengerThrows()
+        {
+            using (Router router = new Router())
+            using (Messenger client = new Messenger(router, IrisClientType.Jukebox, "cli"))
+            {
+                SimpleRoutingIrisService service = new SimpleRoutingIrisService();
+                ConcurrentQueue<IrisConnectionStatus> statuses = new ConcurrentQueue<IrisConnectionStatus>();
+                service.StatusChanged += (s, e) => statuses.Enqueue(e.Status);
+                Assert.Throws<InvalidOperationException>(() => service.SendMessage("cli", new IrisMessage("T")));
+
+                IrisMessenger messenger = new IrisMessenger(router.Servers, IrisClientType.GameServer);
+                service.IrisMessenger = messenger;
+                Assert.Throws<InvalidOperationException>(() => service.SendMessageAndWait("cli", new IrisMessage("T"), 100));
+                Assert.True(messenger.Connect());
+                messenger.AddRegistration("svc");
+
+                ConcurrentQueue<string> seen = new ConcurrentQueue<string>();
+                IrisMessageHandler a = m => seen.Enqueue("a:" + m.MessageType);
+                IrisMessageHandler barrier = m => seen.Enqueue("barrier");
+                IrisResponseMessageHandler r = m => seen.Enqueue("r:" + m.MessageType);
+                service.SubscribeToMessage("A", a);
+                service.SubscribeToMessage("B", a);
+                service.SubscribeToMessage("Z", barrier);
+                service.SubscribeToResponse("A", r);
+                Action<string[]> sendAndExpect = (expected) =>
+                {
+                    while (seen.TryDequeue(out string ignored)) { }
+                    client.M.SendMessage("svc", new IrisMessage("A"));
+                    client.M.SendMessage("svc", new IrisMessage("B"));
+                    client.M.SendMessage("svc", new IrisMessage("A").GenerateResponse());
+                    client.M.SendMessage("svc", new IrisMessage("Z"));
+                    Wait.Until(() => seen.Contains("barrier"));
+                    Assert.Equal(expected, seen.ToArray());
+                };
+
+                sendAndExpect(new[] { "a:A", "a:B", "r:A.re", "barrier" });
+                service.UnsubscribeFromMessage("A", a);
+                sendAndExpect(new[] { "a:B", "r:A.re", "barrier" });
+                service.UnsubscribeAll(new Delegate[] { a, r });
+                sendAndExpect(new[] { "barrier" });
+
+                service.IrisMessenger = null;
+                Assert.Equal(new[] { IrisConnectionStatus.Connecting, IrisConnectionStatus.Connected, IrisConnectionStatus.Disconnected }, statuses.ToArray());
+                messenger.Dispose();
+            }
+        }
     }
 }

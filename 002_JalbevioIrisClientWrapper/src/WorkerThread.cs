@@ -131,6 +131,8 @@ namespace Jalbevio.Iris.ClientWrapper
         #region Public Methods
         public void Start()
         {
+            // Set before the thread runs, so an ExecuteUserWorkItem right after Start is accepted.
+            _state = ThreadState.Idle;
             _thread.Start();
         }
 

@@ -93,9 +93,9 @@ namespace IrisServer
                     new Thread(() => Serve(tcp)) { IsBackground = true, Name = "IrisRouterConnection" }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
-                // The listener was stopped.
+                // The listener was stopped, perhaps before its first accept.
             }
         }
 

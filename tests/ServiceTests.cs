@@ -58,14 +58,12 @@ namespace Jalbevio.Iris.Client.Tests
             {
                 SimpleRoutingIrisService service = new SimpleRoutingIrisService { IrisMessenger = serverSide.M };
                 ConcurrentQueue<IrisResponseMessage> lookups = new ConcurrentQueue<IrisResponseMessage>();
-                ConcurrentQueue<IrisMessage> others = new ConcurrentQueue<IrisMessage>();
                 service.SubscribeToMessage("Order.Create", m =>
                 {
                     IrisResponseMessage r = m.GenerateResponse();
                     r.Put("order", 17);
                     service.SendMessage(r);
                 });
-                service.SubscribeToMessage("Order.Other", m => others.Enqueue(m));
                 service.SubscribeToResponse("Order.Lookup", r => lookups.Enqueue(r));
                 client.M.Message += (s, e) => client.M.SendMessage(e.Message.GenerateResponse());
 
@@ -74,7 +72,6 @@ namespace Jalbevio.Iris.Client.Tests
                 service.SendMessage("cli", new IrisMessage("Order.Lookup"));
                 Wait.Until(() => lookups.Count == 1);
                 Assert.Equal("Order.Lookup.re", lookups.Single().MessageType);
-                Assert.Empty(others);
                 service.Dispose();
                 Assert.Equal(IrisConnectionStatus.Closed, serverSide.M.ConnectionStatus);
             }

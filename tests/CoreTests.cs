@@ -319,7 +319,7 @@ namespace Jalbevio.Iris.Client.Tests
         }
 
         [Fact]
-        public void ServerConnection_ReadsFramesArrivingInPieces_AndUsesTheRoutersClientTypeMap()
+        public void ServerConnection_ReadsFramesArrivingInPieces_UsesTheRoutersClientTypeMap_AndReturnsErrorsToTheSender()
         {
             using (FakePeer peer = new FakePeer())
             {
@@ -333,6 +333,9 @@ namespace Jalbevio.Iris.Client.Tests
                         peer.Write(frame.Skip(piece[0]).Take(piece[1] - piece[0]).ToArray());
                         Thread.Sleep(50);
                     }
+                    byte[] unknownVersion = FakePeer.Frame(0, 0, 9, 5, Wait.Bytes("skipped"));
+                    unknownVersion[0] = 2;
+                    peer.Write(unknownVersion);
                     peer.Write(FakePeer.Frame(0, 0, 9, 5, new byte[0]));
 
                     Wait.Until(() => client.Messages.Count == 2);
@@ -348,6 +351,13 @@ namespace Jalbevio.Iris.Client.Tests
                     Assert.Equal(5, sent.Source);
                     Assert.Equal(9, sent.Dest);
                     Assert.Equal("back", Wait.Text(sent.Body));
+
+                    // A returned message names its sender as the destination.
+                    byte[] refused = FakePeer.Frame(Message.FLG_ERROR, 0, 9, 5, Wait.Bytes("refused"));
+                    refused[7] = 2;
+                    peer.Write(refused);
+                    Wait.Until(() => client.Errors.Count == 1);
+                    Assert.Equal("refused", Wait.Text(client.Errors.Single().Message.Body));
                 }
                 finally
                 {
@@ -441,6 +451,13 @@ namespace Jalbevio.Iris.Client.Tests
             Assert.Equal(3, cache.RemoveMapping("a"));
             Assert.Null(cache.RemoveMapping(3));
             Assert.Null(cache.RemoveMapping("unknown"));
+
+            cache.AddMapping("c", 4);
+            cache.AddMapping("c", 5);
+            Assert.Null(cache.Get(4));
+            cache.AddMapping("d", 5);
+            Assert.Null(cache.Get("c"));
+            Assert.Equal("d", cache.Get(5));
         }
 
         [Fact]

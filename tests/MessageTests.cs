@@ -19,6 +19,7 @@ namespace Jalbevio.Iris.Client.Tests
             m.Put("urgent", true);
             m.Put("price", 1.5);
             m.Put("sizes", new List<int> { 2, 3 });
+            m.Put("none", new List<int>());
             m.Put("gone", "soon");
 
             Assert.Equal("soon", (string)m.Remove("gone"));
@@ -36,6 +37,8 @@ namespace Jalbevio.Iris.Client.Tests
             Assert.Equal(1.5, parsed.GetDouble("price"));
             Assert.Equal(new[] { 2, 3 }, parsed.GetList<int>("sizes"));
             Assert.Empty(parsed.GetList("missing"));
+            Assert.Empty(parsed.GetList<int>("missing"));
+            Assert.Empty(parsed.GetList<int>("none"));
             Assert.Equal("fallback", parsed.GetString("missing", "fallback"));
             Assert.Equal(7, parsed.Get("missing", 7));
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Jalbevio.Iris.Client.Core;
@@ -67,6 +68,14 @@ namespace Jalbevio.Iris.Client.Tests
                 {
                     iris.Dispose();
                 }
+
+                // Close while the next attempt waits out its interval ends the wait at once.
+                m.M.ReconnectBehavior = (interval, attempt) => 60000;
+                router.Server.Stop();
+                Wait.Until(() => m.M.ConnectionStatus == WaitingToReconnect);
+                Stopwatch close = Stopwatch.StartNew();
+                Assert.True(m.M.Close());
+                Assert.InRange(close.ElapsedMilliseconds, 0, 10000);
             }
         }
 

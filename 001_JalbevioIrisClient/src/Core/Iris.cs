@@ -225,7 +225,10 @@ namespace Jalbevio.Iris.Client.Core
 			lock (_disconnectWaitObject) {
 				try {
 					_log.Trace ("WaitForDisconnect:  Waiting...");
-					System.Threading.Monitor.Wait (_disconnectWaitObject, timeout);
+					// The last deregistration may already have pulsed before this lock was taken.
+					if (_mapClients.Count > 0) {
+						System.Threading.Monitor.Wait (_disconnectWaitObject, timeout);
+					}
 					_log.Trace ("WaitForDisconnect:  Waiting returned.");
 					// Returns true only if every client was removed. A timeout leaves clients in
 					// the map and returns false.
@@ -565,9 +568,10 @@ namespace Jalbevio.Iris.Client.Core
 						}
 					}
 				} else {
-					// Other errors are reported to the client that sent the original message.
+					// Other errors are reported to the client that sent the original message, which
+					// the returned message names as its destination.
 					IIrisClient client = null;
-					_mapClients.TryGetValue (error.Message.Source, out client);
+					_mapClients.TryGetValue (error.Message.Dest, out client);
 
 					if (client != null) {
 						client.OnError (error);

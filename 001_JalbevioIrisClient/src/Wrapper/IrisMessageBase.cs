@@ -289,14 +289,13 @@ namespace Jalbevio.Iris.Client.Wrapper
 		public List<T> GetList<T>(string key)
 		{
 			JArray list = _message.Value<JArray>(key);
-			if (list != null && list.Any())
+			if (list != null)
 			{
 				return list.ToList().ConvertAll(x => x.Value<T>());
 			}
-			// Fallback for a missing key, an empty array, or a scalar: the result is a one-element
-			// list holding Get<T>(key). A missing key therefore gives [default(T)] and not an
-			// empty list.
-			return new List<T> { Get<T>(key) };
+			// A missing key gives an empty list, as GetList does. A key holding JSON null gives a
+			// one-element list holding Get<T>(key).
+			return Has(key) ? new List<T> { Get<T>(key) } : new List<T>();
 		}
 
 		/// <summary>

@@ -193,6 +193,10 @@ namespace Jalbevio.Iris.Client.Wrapper
             if (_log.IsDebugEnabled) { _log.Debug("Close: IN"); }
             
             bool workerJoined = true;
+            // A pass waiting out the reconnect interval is woken, and sees Closed, so the join
+            // does not wait for it and it does not connect.
+            ConnectionStatus = IrisConnectionStatus.Closed;
+            _reconnectWaitEvent.Set();
             workerJoined = _worker.Join(30000);
             if (!workerJoined) { _log.Warn("Close: worker did not finish within 10 seconds"); }
             lock (_connectWorkInProgress.Lock)
@@ -368,11 +372,10 @@ namespace Jalbevio.Iris.Client.Wrapper
         
         private void InternalConnectedAddRegistration(string name, GroupType groupType, bool isDefault)
         {
+            // Lock the registration synchronization dictionary first
+            RegistrationLock regLock = null;
             try
             {
-                // Lock the registration synchronization dictionary first
-                RegistrationLock regLock = null;
-
                 lock (_registrationSyncLock)
                 {
                     // This is so we can sync up with the registration event
@@ -460,7 +463,12 @@ namespace Jalbevio.Iris.Client.Wrapper
             {
                 lock (_registrationSyncLock)
                 {
-                    _registrationSync.Remove(name);
+                    // Only this call's own entry is removed; a call still waiting for the name keeps its entry.
+                    RegistrationLock pending;
+                    if (_registrationSync.TryGetValue(name, out pending) && pending == regLock)
+                    {
+                        _registrationSync.Remove(name);
+                    }
                 }
             }
         }
@@ -477,11 +485,10 @@ namespace Jalbevio.Iris.Client.Wrapper
 
             if (IsFullyConnected)
             {
+                // Lock the registration synchronization dictionary first
+                RegistrationLock regLock = null;
                 try
                 {
-                    // Lock the registration synchronization dictionary first
-                    RegistrationLock regLock = null;
-
                     lock (_registrationSyncLock)
                     {
                         // This is so we can sync up with the registration event
@@ -556,7 +563,12 @@ namespace Jalbevio.Iris.Client.Wrapper
                 {
                     lock (_registrationSyncLock)
                     {
-                        _registrationSync.Remove(name);
+                        // Only this call's own entry is removed; a call still waiting for the name keeps its entry.
+                        RegistrationLock pending;
+                        if (_registrationSync.TryGetValue(name, out pending) && pending == regLock)
+                        {
+                            _registrationSync.Remove(name);
+                        }
                     }
                 }
             }
@@ -751,10 +763,9 @@ namespace Jalbevio.Iris.Client.Wrapper
             if (!IsFullyConnected) throw new InvalidOperationException("Not connected");
             
             IrisResponseMessage response = null;
+            ResponseLock responseLock = null;
             try
             {
-                ResponseLock responseLock = null;
-                
                 lock (_responseSyncLock)
                 {
                     responseLock = new ResponseLock();
@@ -825,9 +836,14 @@ namespace Jalbevio.Iris.Client.Wrapper
             {
                 lock (_responseSyncLock)
                 {
-                    // The entry is always removed, so a late response for this MessageId is raised
-                    // as an ordinary ResponseMessage event.
-                    _responseSync.Remove(message.MessageId);
+                    // This call's own entry is always removed, so a late response for this MessageId
+                    // is raised as an ordinary ResponseMessage event. Another caller's entry for the
+                    // same MessageId stays.
+                    ResponseLock pending;
+                    if (_responseSync.TryGetValue(message.MessageId, out pending) && pending == responseLock)
+                    {
+                        _responseSync.Remove(message.MessageId);
+                    }
                 }
             }
 

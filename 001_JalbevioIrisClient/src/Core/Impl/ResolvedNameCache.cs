@@ -18,8 +18,17 @@ namespace Jalbevio.Iris.Client.Core.Impl
 
       lock (_lockObj)
       {
-        // Dropping both keys first lets the Adds below replace an existing name or id instead of
-        // throwing on a duplicate key.
+        // Dropping both keys, and the other side of any pair they were in, lets the Adds below
+        // replace an existing name or id instead of throwing on a duplicate key or leaving a stale pair.
+        CacheEntry oldEntry;
+        if (_mapNameToId.TryGetValue(name, out oldEntry))
+        {
+          _mapIdToName.Remove(oldEntry.Id);
+        }
+        if (_mapIdToName.TryGetValue(clientId, out oldEntry))
+        {
+          _mapNameToId.Remove(oldEntry.Name);
+        }
         _mapNameToId.Remove(name);
         _mapIdToName.Remove(clientId);
 

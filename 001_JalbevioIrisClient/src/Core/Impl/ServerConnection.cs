@@ -309,6 +309,7 @@ namespace Jalbevio.Iris.Client.Core.Impl
           else
           {
             _log.Error("SocketReader:  Recieved unknown Iris version number.");
+            offset = 0;
           }
         }
         catch (Exception e)

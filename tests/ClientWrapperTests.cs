@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Jalbevio.Iris.Client.Core;
@@ -138,6 +139,13 @@ namespace Jalbevio.Iris.Client.Tests
                     client.OnMessageEvent += (name, m) => got.Enqueue(name);
                     client.SendMessage("b", new ClientWrapper.IrisMessage("Hi"), "a");
                     Wait.Until(() => got.Contains("b"));
+
+                    // Close while the next attempt waits out its delay ends the chain at once.
+                    router.Server.Stop();
+                    Wait.Until(() => logs.Count(l => l.Contains("Attempting reconnection")) == 2);
+                    Stopwatch close = Stopwatch.StartNew();
+                    Assert.True(client.Close());
+                    Assert.InRange(close.ElapsedMilliseconds, 0, 1000);
                 }
                 finally
                 {

@@ -15,6 +15,7 @@ namespace Jalbevio.Iris.Client.Tests
             WorkerThread worker = new WorkerThread("test-worker");
             Assert.Throws<ArgumentException>(() => worker.ExecuteUserWorkItem(o => { }, 100));
             worker.Start();
+            worker.ExecuteUserWorkItem(o => { }, 5000);
             ConcurrentQueue<Tuple<int, string>> ran = new ConcurrentQueue<Tuple<int, string>>();
             for (int i = 0; i < 20; i++)
             {

@@ -105,6 +105,9 @@ namespace Jalbevio.Iris.ClientWrapper
          *  Synchronization used to prevent two reconnection threads from starting
          */
         private Object reconnectLock = new Object();
+
+        // Set by Close; a reconnection attempt that sees it ends the chain.
+        private bool closed = false;
         
 
 
@@ -190,6 +193,14 @@ namespace Jalbevio.Iris.ClientWrapper
             }
 
             bool closeStatus = true;
+
+            // A reconnection attempt still waiting out its delay is ended before the join, so the
+            // join does not wait for it and it does not reconnect.
+            lock (this.reconnectLock)
+            {
+                this.closed = true;
+                Monitor.PulseAll(this.reconnectLock);
+            }
 
             // Waits up to 10 s for the worker thread. The result becomes the return value even
             // though the shutdown below still runs.
@@ -299,10 +310,9 @@ namespace Jalbevio.Iris.ClientWrapper
                 _log.Debug(String.Format("AddRegistration: IN - name={0}", name));
             }
 
+            RegistrationLock regLock = null;
             try
             {
-                RegistrationLock regLock = null;
-
                 /* add RegistrationLock in synchronized context */
                 lock (this.registrationSyncLock)
                 {
@@ -395,10 +405,15 @@ namespace Jalbevio.Iris.ClientWrapper
                 /* remove RegistrationLock in synchronized context */
                 lock (this.registrationSyncLock)
                 {
-                    // Runs on every exit path, including the duplicate check above. Removing a
-                    // name that is already gone is a no-op, for example after the disconnect
-                    // handler cleared the map.
-                    this.registrationSync.Remove(name);
+                    // Runs on every exit path, including the duplicate check above, and removes
+                    // only this call's own entry, so a call still waiting for the name keeps its
+                    // entry. A name that is already gone is left alone, for example after the
+                    // disconnect handler cleared the map.
+                    RegistrationLock pending;
+                    if (this.registrationSync.TryGetValue(name, out pending) && (pending == regLock))
+                    {
+                        this.registrationSync.Remove(name);
+                    }
                 }
             }
 
@@ -422,10 +437,9 @@ namespace Jalbevio.Iris.ClientWrapper
                 _log.Debug(String.Format("RemoveRegistration: IN - name={0}", name));
             }
 
+            RegistrationLock regLock = null;
             try
             {
-                RegistrationLock regLock = null;
-
                 /* add RegistrationLock in synchronized context */
                 lock (this.registrationSyncLock)
                 {
@@ -515,7 +529,11 @@ namespace Jalbevio.Iris.ClientWrapper
                 /* remove RegistrationLock in synchronized context */
                 lock (this.registrationSyncLock)
                 {
-                    this.registrationSync.Remove(name);
+                    RegistrationLock pending;
+                    if (this.registrationSync.TryGetValue(name, out pending) && (pending == regLock))
+                    {
+                        this.registrationSync.Remove(name);
+                    }
                 }
             }
 
@@ -1144,11 +1162,10 @@ namespace Jalbevio.Iris.ClientWrapper
             }
 
             IrisResponseMessage response = null;
+            ResponseLock respLock = null;
 
             try
             {
-                ResponseLock respLock = null;
-
                 /* add ResponseLock in synchronized context */
                 lock (this.responseSyncLock)
                 {
@@ -1242,8 +1259,13 @@ namespace Jalbevio.Iris.ClientWrapper
                 lock (this.responseSyncLock)
                 {
                     // After removal, a response that arrives late is no longer matched. It goes to
-                    // OnResponseMessageEvent instead.
-                    this.responseSync.Remove(message.MessageId);
+                    // OnResponseMessageEvent instead. Another caller's entry for the same MessageId
+                    // stays.
+                    ResponseLock pending;
+                    if (this.responseSync.TryGetValue(message.MessageId, out pending) && (pending == respLock))
+                    {
+                        this.responseSync.Remove(message.MessageId);
+                    }
                 }
             }
 
@@ -1677,14 +1699,22 @@ namespace Jalbevio.Iris.ClientWrapper
             {
                 try
                 {
-                    // Close pulses reconnectLock, which ends this delay early. The reconnect
-                    // attempt then runs immediately.
-                    Monitor.Wait(this.reconnectLock, delay, true);
+                    // Close pulses reconnectLock, which ends this delay early, and the attempt
+                    // then ends the chain without reconnecting.
+                    if (!this.closed)
+                    {
+                        Monitor.Wait(this.reconnectLock, delay, true);
+                    }
                 }
                 catch (ThreadInterruptedException e)
                 {
                     /* continue; treat as a spurious wakeup */
                 }
+            }
+
+            if (this.closed)
+            {
+                return;
             }
 
             bool reconn = false;

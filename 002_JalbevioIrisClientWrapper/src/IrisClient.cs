@@ -1451,8 +1451,8 @@ namespace Jalbevio.Iris.ClientWrapper
                         }
                     }
                     // The map is cleared while registrationSyncLock is held. A new wait is added
-                    // only after this, and the callers' finally blocks then remove names that are
-                    // already gone, which is harmless.
+                    // only after this, and the callers' finally blocks then find their own entries
+                    // gone and leave the map as it is.
                     this.registrationSync.Clear();
                 }
             }

@@ -463,7 +463,8 @@ namespace Jalbevio.Iris.Client.Wrapper
             {
                 lock (_registrationSyncLock)
                 {
-                    // Only this call's own entry is removed; a call still waiting for the name keeps its entry.
+                    // Only this call's own entry is removed; a call still waiting for the name keeps
+                    // its entry.
                     RegistrationLock pending;
                     if (_registrationSync.TryGetValue(name, out pending) && pending == regLock)
                     {
@@ -563,7 +564,8 @@ namespace Jalbevio.Iris.Client.Wrapper
                 {
                     lock (_registrationSyncLock)
                     {
-                        // Only this call's own entry is removed; a call still waiting for the name keeps its entry.
+                        // Only this call's own entry is removed; a call still waiting for the name keeps
+                        // its entry.
                         RegistrationLock pending;
                         if (_registrationSync.TryGetValue(name, out pending) && pending == regLock)
                         {

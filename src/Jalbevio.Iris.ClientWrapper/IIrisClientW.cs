@@ -8,10 +8,10 @@ namespace Jalbevio.Iris.ClientWrapper
     /// </summary>
     public interface IIrisClientImplListener
     {
-        void OnDeregistered(string id);
-        void OnError(string id, Error error);
-        void OnMessage(string id, Message message);
-        void OnRegistered(string id);
+        void OnDeregistered(string name);
+        void OnError(string name, Error error);
+        void OnMessage(string name, Message message);
+        void OnRegistered(string name);
         void OnEvent(string name, Message message);
     }
 

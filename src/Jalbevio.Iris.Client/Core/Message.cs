@@ -62,15 +62,15 @@ namespace Jalbevio.Iris.Client.Core {
         /// <param name="dest">Client ID for the intended receiver of this message.</param>
         /// <param name="source">Sender's client ID.</param>
         /// <param name="clientType">Sender's client type, required for authentication.</param>
-        /// <param name="scrablerIndex">Current scrambler index.</param>
+        /// <param name="scramblerIndex">Current scrambler index.</param>
         /// <param name="flags">Message flags, used for control, error, and routing.</param>
         /// <param name="error">Error flag: non-zero means there was an error.</param>
         /// <param name="body">Application data.</param>
-        public Message(int dest, int source, string clientType, int scrablerIndex, short flags, short error, byte[] body) {
+        public Message(int dest, int source, string clientType, int scramblerIndex, short flags, short error, byte[] body) {
             _dest = dest;
             _source = source;
             _clientType = clientType;
-            _scramblerIndex = scrablerIndex;
+            _scramblerIndex = scramblerIndex;
             // Hop count always starts at 0 on construction and has no setter here.
             _hopCount = 0;
             _flags = flags;

@@ -63,7 +63,7 @@ namespace Jalbevio.Iris.Client.Wrapper
 		}
 
 		/// <summary>
-		/// Constructor that will use a migiven vessage id for the message
+		/// Constructor that will use a given message id for the message
 		/// </summary>
 		/// <param name="messageType"></param>
 		/// <param name="messageId"></param>

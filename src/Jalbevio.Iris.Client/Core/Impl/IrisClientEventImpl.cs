@@ -29,7 +29,7 @@ namespace Jalbevio.Iris.Client.Core.Impl {
             base(name, type, username, password) {
         }
 
-        #region Implementation of IIrisClientResponse Members
+        #region Implementation of IIrisClientEvent Members
 
         /// <summary>
         /// Called when a message is received, and just delivers on the Message event.

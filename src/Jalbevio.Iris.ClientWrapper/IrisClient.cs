@@ -192,8 +192,6 @@ namespace Jalbevio.Iris.ClientWrapper
                 _log.Debug("Close: IN");
             }
 
-            bool closeStatus = true;
-
             // A reconnection attempt still waiting out its delay is ended before the join, so the
             // join does not wait for it and it does not reconnect.
             lock (this.reconnectLock)
@@ -204,7 +202,7 @@ namespace Jalbevio.Iris.ClientWrapper
 
             // Waits up to 10 s for the worker thread. The result becomes the return value even
             // though the shutdown below still runs.
-            closeStatus = worker.Join(10000);
+            bool closeStatus = worker.Join(10000);
             if (!closeStatus)
             {
                 _log.Warn("Close: worker did not finish within 10 seconds");

@@ -623,7 +623,7 @@ namespace Jalbevio.Iris.Client.Core
 						// Each callback is isolated, so one that throws does not stop the rest
 						// from being told.
 						try {
-							callback (name, nameFound ? new int? (clientId.Value) : null);
+							callback (name, nameFound ? clientId : null);
 						} catch (Exception ex) {
 							_log.Error ("HandleNameResolutionResponse:  NameResolverCallback threw exception.  Continuing...", ex);
 						}

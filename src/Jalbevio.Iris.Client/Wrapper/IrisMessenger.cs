@@ -192,12 +192,11 @@ namespace Jalbevio.Iris.Client.Wrapper
         {
             if (_log.IsDebugEnabled) { _log.Debug("Close: IN"); }
             
-            bool workerJoined = true;
             // A pass waiting out the reconnect interval is woken, and sees Closed, so the join
             // does not wait for it and it does not connect.
             ConnectionStatus = IrisConnectionStatus.Closed;
             _reconnectWaitEvent.Set();
-            workerJoined = _worker.Join(30000);
+            bool workerJoined = _worker.Join(30000);
             if (!workerJoined) { _log.Warn("Close: worker did not finish within 10 seconds"); }
             lock (_connectWorkInProgress.Lock)
             {

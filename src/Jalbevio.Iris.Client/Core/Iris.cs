@@ -109,7 +109,7 @@ namespace Jalbevio.Iris.Client.Core
 			if (result) {
 				// Requests the client type map as soon as the link is up. The response sets the
 				// connection's ClientTypeMap.
-				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, new ClientTypeMapRequest ().asBytes ()));
+				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new ClientTypeMapRequest ().asBytes ()));
 			}
 
 			if (_log.IsDebugEnabled) _log.Debug ("Connect:  OUT - result=" + result);
@@ -128,7 +128,7 @@ namespace Jalbevio.Iris.Client.Core
 			bool result = _serverConnection.Connect (this ._servers);
 
 			if (result) {
-				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, new ClientTypeMapRequest ().asBytes ()));
+				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new ClientTypeMapRequest ().asBytes ()));
 			}
 
 			if (_log.IsDebugEnabled) _log.Debug ("Connect:  OUT - result=" + result);
@@ -147,7 +147,7 @@ namespace Jalbevio.Iris.Client.Core
 			bool result = _serverConnection.Connect (this ._servers);
 
 			if (result) {
-				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, new ClientTypeMapRequest ().asBytes ()));
+				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new ClientTypeMapRequest ().asBytes ()));
 			}
 
 			if (_log.IsDebugEnabled) _log.Debug ("Connect:  OUT - result=" + result);
@@ -170,7 +170,7 @@ namespace Jalbevio.Iris.Client.Core
 			_isDisconnecting = false;
 
 			if (result) {
-				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, new ClientTypeMapRequest ().asBytes ()));
+				_serverConnection.Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new ClientTypeMapRequest ().asBytes ()));
 			}
 			
 			if (_log.IsDebugEnabled) _log.Debug ("Reconnect:  OUT - result=" + result);
@@ -259,7 +259,7 @@ namespace Jalbevio.Iris.Client.Core
 			}
 
 			RouterControlMessage controlMessage = new RegisterClientMessage (client.Name, client.Type, client.GroupType, client.Username, client.Password, _idGenerator.newId ());
-			Message message = new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, controlMessage.asBytes ());
+			Message message = new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, controlMessage.asBytes ());
 			// The key is the id generated for this request, and the reply is matched on the same
 			// field. Dictionary.Add throws if the same id is already pending.
 			_mapPendingRegs.Add (controlMessage.GetField ("Message.Id"), client);
@@ -311,7 +311,7 @@ namespace Jalbevio.Iris.Client.Core
 						_mapNameRequests [name].Add (callback);
 					} else {
 						_mapNameRequests.Add (name, new HashSet<NameResolverCalback> (){ callback });
-						_serverConnection.Send (new Message (0, requestingId, "Unknown", 0, Message.FLG_CTRL, 0, new NameResolutionMessage (name).asBytes ()));
+						_serverConnection.Send (new Message (0, requestingId, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new NameResolutionMessage (name).asBytes ()));
 						// Starts the 3 s retry timer, which resends every outstanding lookup until
 						// it is answered.
 						_nameResolverTimer.Enabled = true;
@@ -644,7 +644,7 @@ namespace Jalbevio.Iris.Client.Core
 
 			// The ping's MessageId is echoed back so the server can match the reply.
 			RouterControlMessage response = new ServerPingResponse (msgId);
-			Message message = new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, response.asBytes ());
+			Message message = new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, response.asBytes ());
 			_serverConnection.Send (message);
 
 			if (_log.IsDebugEnabled) _log.Debug ("HandleServerPing:  OUT");
@@ -736,7 +736,7 @@ namespace Jalbevio.Iris.Client.Core
 				// that is about 180 s of silence.
 				if (_heartBeatCount < 2)
 				{
-					Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, 0, new HeartBeatMessage ().asBytes ()));
+					Send (new Message (0, 0, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new HeartBeatMessage ().asBytes ()));
 					_heartBeatCount++;
 				}
 				else
@@ -771,7 +771,7 @@ namespace Jalbevio.Iris.Client.Core
 
 							foreach (string name in _mapNameRequests.Keys) {
 								_log.Warn ("NameResolverCallback:  Re-sending name resolution request for name=" + name);
-								_serverConnection.Send (new Message (0, clientId, "Unknown", 0, Message.FLG_CTRL, 0, new NameResolutionMessage (name).asBytes ()));
+								_serverConnection.Send (new Message (0, clientId, "Unknown", 0, Message.FLG_CTRL, Message.ERR_NONE, new NameResolutionMessage (name).asBytes ()));
 							}
 						}
 					} else {

@@ -405,7 +405,7 @@ namespace Jalbevio.Iris.Client.Core {
             // Stored even when not registered, so the flag is remembered for later use.
             RemoveOnDeregister = remove;
             if (IsRegistered) {
-                _iris.Send(new Message(0, _id, _type, 0, Message.FLG_CTRL, 0, new DeregisterClientMessage(_id).asBytes()));
+                _iris.Send(new Message(0, _id, _type, 0, Message.FLG_CTRL, Message.ERR_NONE, new DeregisterClientMessage(_id).asBytes()));
             }
 
             if (_log.IsDebugEnabled) { _log.Debug("Deregister:  OUT"); }

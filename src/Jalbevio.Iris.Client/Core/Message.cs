@@ -84,7 +84,7 @@ namespace Jalbevio.Iris.Client.Core {
         /// <param name="dest">Client ID for the intended receiver of this message.</param>
         /// <param name="source">Sender's client ID.</param>
         /// <param name="body">Application data.</param>
-        public Message(int dest, int source, byte[] body) : this(dest, source, "Unknown", 0, 0, 0, body) {}
+        public Message(int dest, int source, byte[] body) : this(dest, source, "Unknown", 0, FLG_NONE, ERR_NONE, body) {}
         
         /// <summary>
         /// Client ID for the intended receiver of the message.
